@@ -1,0 +1,37 @@
+using System;
+using System.Text;
+using System.Text.RegularExpressions;
+using System.Security.Cryptography;
+
+namespace GALREVAN.Authentication.Zalo
+{
+  public static class ZaloHelper
+  {
+    public static string GenerateCodeVerifier()
+    {
+      char[] chars = new char[43];
+      for (int i = 0; i < chars.Length; i++)
+      {
+        chars[i] = "abcdefghijklmnopqrstuvwxyzABCDEFGHIJKLMNOPQRSTUVWXYZ0123456789"[RandomNumberGenerator.GetInt32("abcdefghijklmnopqrstuvwxyzABCDEFGHIJKLMNOPQRSTUVWXYZ0123456789".Length)];
+      }
+      return new string(chars);
+    }
+
+    public static string GenerateCodeChallenge(string codeVerifier)
+    {
+      var bytes = Encoding.ASCII.GetBytes(codeVerifier);
+      using (var sha256 = SHA256.Create())
+      {
+        var hash = sha256.ComputeHash(bytes);
+        var base64String = Convert.ToBase64String(hash).Trim();
+        
+        // Convert standard Base64 to Base64 URL-safe by replacing characters
+        base64String = base64String.Replace("+", "-");
+        base64String = Regex.Replace(base64String, "/", "_");
+        base64String = Regex.Replace(base64String, "=+$", "");
+        
+        return base64String;
+      }
+    }
+  }
+}
