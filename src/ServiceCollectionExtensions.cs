@@ -14,6 +14,7 @@ namespace GALREVAN.Authentication.Zalo
       var zaloConfiguration = configuration.GetSection("ZaloConfiguration").Get<ZaloConfiguration>() ?? new ZaloConfiguration();
       services.AddSingleton(typeof(ZaloConfiguration), zaloConfiguration);
       services.AddScoped<IZaloService, ZaloService>();
+      services.AddHttpClient();
 
       return services;
     }

@@ -9,9 +9,19 @@ namespace GALREVAN.Authentication.Zalo
 {
   public class Startup
   {
+    public Startup(IConfiguration configuration)
+    {
+      Configuration = configuration;
+    }
+
+    public IConfiguration Configuration { get; }
+
     // This method gets called by the runtime. Use this method to add services to the container.
     public void ConfigureServices(IServiceCollection services)
     {
+      services.AddControllers();
+      services.AddApiVersioning();
+      services.RegisterZaloProviderComponents(Configuration);
     }
 
     // This method gets called by the runtime. Use this method to configure the HTTP request pipeline.
@@ -30,6 +40,7 @@ namespace GALREVAN.Authentication.Zalo
         {
           await context.Response.WriteAsync("Hello World!");
         });
+        endpoints.MapControllers();
       });
     }
   }
