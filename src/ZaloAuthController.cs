@@ -43,7 +43,7 @@ namespace GALREVAN.Authentication.Zalo
       var codeChallenge = ZaloHelper.GenerateCodeChallenge("CALRANO");
       return await ExecuteFunction(async appId =>
       { 
-        return await Task.FromResult(Redirect($"https://oauth.zaloapp.com/v4/permission?app_id={_zaloConfiguration.AppId}&redirect_uri={callbackUrl}&code_challenge={codeChallenge}&state={_zaloConfiguration.State}"));
+        return await Task.FromResult(Redirect($"{_zaloConfiguration.OAuthUrl}/v4/permission?app_id={_zaloConfiguration.AppId}&redirect_uri={callbackUrl}&code_challenge={codeChallenge}&state={_zaloConfiguration.State}"));
       });
     }
 

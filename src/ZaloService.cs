@@ -24,17 +24,19 @@ namespace GALREVAN.Authentication.Zalo
     private readonly IHttpClientFactory _clientFactory;
     private readonly IUserService _userService;
     private readonly IAuthenticationResponseService _authenticationResponseService;
+    private readonly ZaloConfiguration _zaloConfiguration;
 
-    public ZaloService(IHttpClientFactory clientFactory, IUserService userService, IAuthenticationResponseService authenticationResponseService)
+    public ZaloService(IHttpClientFactory clientFactory, IUserService userService, IAuthenticationResponseService authenticationResponseService, ZaloConfiguration zaloConfiguration)
     {
       _clientFactory = clientFactory;
       _userService = userService;
       _authenticationResponseService = authenticationResponseService;
+      _zaloConfiguration = zaloConfiguration;
     }
 
     public virtual async Task<ZaloAccessTokenResponseModel> GetAccessToken(string code, string zaloAppId, string zaloSecret)
     {
-      var request = new HttpRequestMessage(HttpMethod.Post, "https://oauth.zaloapp.com/v4/access_token");
+      var request = new HttpRequestMessage(HttpMethod.Post, $"{_zaloConfiguration.OAuthUrl}/v4/access_token");
       request.Headers.Add("secret_key", zaloSecret);
       var parameters = new List<KeyValuePair<string, string>>
       {
@@ -66,7 +68,7 @@ namespace GALREVAN.Authentication.Zalo
 
     public virtual async Task<ZaloUserProfileResponseModel> GetZaloUserInfo(string accessToken)
     {
-      var request = new HttpRequestMessage(HttpMethod.Get, "https://graph.zalo.me/v2.0/me?fields=id,name,picture");
+      var request = new HttpRequestMessage(HttpMethod.Get, $"{_zaloConfiguration.GraphUrl}/v2.0/me?fields=id,name,picture");
       var client = _clientFactory.CreateClient();
       request.Headers.Add("access_token", accessToken);
       var response = await client.SendAsync(request);
@@ -89,7 +91,7 @@ namespace GALREVAN.Authentication.Zalo
 
     public virtual async Task<ZaloPhoneNumberResponseModel> GetZaloPhoneNumber(string accessToken, string code, string zaloSecret)
     {
-      var request = new HttpRequestMessage(HttpMethod.Get, "https://graph.zalo.me/v2.0/me/info");
+      var request = new HttpRequestMessage(HttpMethod.Get, $"{_zaloConfiguration.GraphUrl}/v2.0/me/info");
       var client = _clientFactory.CreateClient();
       request.Headers.Add("secret_key", zaloSecret);
       request.Headers.Add("access_token", accessToken);

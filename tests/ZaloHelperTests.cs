@@ -22,7 +22,7 @@ namespace GALREVAN.Authentication.Zalo.Tests
     [Fact]
     public void GeneratePhoneVariations_Of84Number()
     {
-      var variations = new ZaloService(null, null, null).GeneratePhoneVariations("84912345678");
+      var variations = new ZaloService(null, null, null, null).GeneratePhoneVariations("84912345678");
       Assert.Equal(new[] { "84912345678", "+84912345678", "0912345678", "0912.345678", "091.234.5678", "0912 345678", "091 234 5678" }, variations.ToArray());
     }
   }
