@@ -110,7 +110,7 @@ namespace GALREVAN.Authentication.Zalo.Tests
     {
       var created = await SignIn("code", new { code = "code-an" });
       var accessToken = await ZaloAccessToken("code-an");
-      // Without useLoginProvider the phone number, which the user made by /code lacks, would pick a new user.
+      // The user made by /code has no phone number: without useLoginProvider the phone lookup would create a new user.
       var found = await SignIn("access_token?useLoginProvider=true&includeProviderClaim=true", new { accessToken, code = "code-an" });
       Assert.Equal(created.UserId, found.UserId);
       var claims = JsonSerializer.Deserialize<Dictionary<string, string>>(Convert.FromBase64String(found.Token));
