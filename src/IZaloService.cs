@@ -8,7 +8,7 @@ namespace GALREVAN.Authentication.Zalo
 {
   public interface IZaloService
   {
-    Task<ZaloAccessTokenResponseModel> GetAccessToken(string code, string zaloAppId, string zaloSecret);
+    Task<ZaloAccessTokenResponseModel> GetAccessToken(string code, string zaloAppId, string zaloSecret, string codeVerifier);
     Task<ZaloPhoneNumberResponseModel> GetZaloPhoneNumber(string accessToken, string code, string zaloSecret);
     Task<ZaloUserProfileResponseModel> GetZaloUserInfo(string accessToken);
     Task<Response> BuildResponse(IdmUser user, string zaloToken, bool includeZaloClaim);

@@ -1,5 +1,6 @@
 using System;
 using System.Threading.Tasks;
+using Microsoft.AspNetCore.Http;
 using Microsoft.AspNetCore.Mvc;
 using Microsoft.AspNetCore.Authorization;
 using Microsoft.Extensions.Logging;
@@ -26,6 +27,8 @@ namespace GALREVAN.Authentication.Zalo
     private readonly IApplicationService _applicationService;
     private readonly IZaloService _zaloService;
     private readonly ZaloConfiguration _zaloConfiguration;
+    // Holds "state.verifier" of the browser's login, from the redirect to Zalo until its code is posted.
+    private const string LoginCookie = "zalo_login";
 
     public ZaloAuthController(IApplicationService applicationService, IZaloService zaloService, IHttpRequestHelper httpRequestHelper, ILogger<ZaloAuthController> logger, ZaloConfiguration zaloConfiguration)
       : base(httpRequestHelper, logger)
@@ -40,10 +43,13 @@ namespace GALREVAN.Authentication.Zalo
     [ProducesResponseType(typeof(ResponseObject<LoginResponseModel>), 200)]
     public virtual async Task<IActionResult> RedirectLogin([FromQuery]string callbackUrl, [FromQuery] string scope)
     {
-      var codeChallenge = ZaloHelper.GenerateCodeChallenge("CALRANO");
+      var state = ZaloHelper.GenerateCodeVerifier();
+      var codeVerifier = ZaloHelper.GenerateCodeVerifier();
+      var codeChallenge = ZaloHelper.GenerateCodeChallenge(codeVerifier);
+      Response.Cookies.Append(LoginCookie, state + "." + codeVerifier, new CookieOptions { HttpOnly = true });
       return await ExecuteFunction(async appId =>
       { 
-        return await Task.FromResult(Redirect($"{_zaloConfiguration.OAuthUrl}/v4/permission?app_id={_zaloConfiguration.AppId}&redirect_uri={callbackUrl}&code_challenge={codeChallenge}&state={_zaloConfiguration.State}"));
+        return await Task.FromResult(Redirect($"{_zaloConfiguration.OAuthUrl}/v4/permission?app_id={_zaloConfiguration.AppId}&redirect_uri={callbackUrl}&code_challenge={codeChallenge}&state={state}"));
       });
     }
 
@@ -98,7 +104,13 @@ namespace GALREVAN.Authentication.Zalo
           applicationId = application.Id;
         }
 
-        var accessTokenResponse = await _zaloService.GetAccessToken(model.Code, _zaloConfiguration.AppId, _zaloConfiguration.SecretKey);
+        var login = Request.Cookies[LoginCookie]?.Split('.');
+        if (login == null || login.Length != 2 || login[0] != model.State)
+        {
+          return ResponseUtils.CreateResponseError(Code.Unauthorized, "InvalidState");
+        }
+
+        var accessTokenResponse = await _zaloService.GetAccessToken(model.Code, _zaloConfiguration.AppId, _zaloConfiguration.SecretKey, login[1]);
         var userInfo = await _zaloService.GetZaloUserInfo(accessTokenResponse.AccessToken);
         var user = await _zaloService.CreateOrUpdateUserLogin(applicationId, userInfo, useLoginProvider);
         // Create reponse token
@@ -110,6 +122,7 @@ namespace GALREVAN.Authentication.Zalo
   public class ZaloLoginRequestModel
   {
     public string Code { get; set; }
+    public string State { get; set; }
     public string AccessToken { get; set; }
     public string ReturnUrl { get; set; }
     public string ApplicationCode { get; set; }

@@ -4,7 +4,6 @@ namespace GALREVAN.Authentication.Zalo
   {
     public string SecretKey { get; set; }
     public string AppId { get; set; }
-    public string State { get; set; } = "CALRANO";
     public string OAuthUrl { get; set; } = "https://oauth.zaloapp.com";
     public string GraphUrl { get; set; } = "https://graph.zalo.me";
   }

@@ -1,6 +1,8 @@
 using System;
 using System.Net.Http;
+using System.Text;
 using System.Threading.Tasks;
+using System.Security.Cryptography;
 using System.Collections.Generic;
 using Newtonsoft.Json;
 
@@ -34,7 +36,7 @@ namespace GALREVAN.Authentication.Zalo
       _zaloConfiguration = zaloConfiguration;
     }
 
-    public virtual async Task<ZaloAccessTokenResponseModel> GetAccessToken(string code, string zaloAppId, string zaloSecret)
+    public virtual async Task<ZaloAccessTokenResponseModel> GetAccessToken(string code, string zaloAppId, string zaloSecret, string codeVerifier)
     {
       var request = new HttpRequestMessage(HttpMethod.Post, $"{_zaloConfiguration.OAuthUrl}/v4/access_token");
       request.Headers.Add("secret_key", zaloSecret);
@@ -43,7 +45,7 @@ namespace GALREVAN.Authentication.Zalo
         new KeyValuePair<string, string>("code", code),
         new KeyValuePair<string, string>("app_id", zaloAppId),
         new KeyValuePair<string, string>("grant_type", "authorization_code"),
-        new KeyValuePair<string, string>("code_verifier", "CALRANO")
+        new KeyValuePair<string, string>("code_verifier", codeVerifier)
       };
       var content = new FormUrlEncodedContent(parameters);
       request.Content = content;
@@ -71,6 +73,8 @@ namespace GALREVAN.Authentication.Zalo
       var request = new HttpRequestMessage(HttpMethod.Get, $"{_zaloConfiguration.GraphUrl}/v2.0/me?fields=id,name,picture");
       var client = _clientFactory.CreateClient();
       request.Headers.Add("access_token", accessToken);
+      // Proves to Zalo that the token was issued to this app: a token of another app is refused.
+      request.Headers.Add("appsecret_proof", Convert.ToHexString(HMACSHA256.HashData(Encoding.UTF8.GetBytes(_zaloConfiguration.SecretKey), Encoding.UTF8.GetBytes(accessToken ?? string.Empty))).ToLowerInvariant());
       var response = await client.SendAsync(request);
 
       if (!response.IsSuccessStatusCode)
@@ -148,7 +152,7 @@ namespace GALREVAN.Authentication.Zalo
         phoneNumberFormats.Add("0" + phoneNumber.Substring(2));
       }
 
-      var vnPhoneNumber = "0" + phoneNumber.Substring(2);
+      var vnPhoneNumber = phoneNumber.StartsWith("84") ? "0" + phoneNumber.Substring(2) : phoneNumber;
 
       phoneNumberFormats.Add(vnPhoneNumber.Insert(4, "."));
       phoneNumberFormats.Add(vnPhoneNumber.Insert(3, ".").Insert(7, "."));

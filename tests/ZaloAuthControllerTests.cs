@@ -1,10 +1,12 @@
 using System;
 using System.Collections.Generic;
+using System.Collections.Specialized;
 using System.Net;
 using System.Net.Http;
 using System.Net.Http.Json;
 using System.Text.Json;
 using System.Threading.Tasks;
+using System.Web;
 using Microsoft.AspNetCore.Hosting;
 using Microsoft.AspNetCore.Mvc.Testing;
 using Microsoft.Extensions.DependencyInjection;
@@ -52,8 +54,18 @@ namespace GALREVAN.Authentication.Zalo.Tests
     {
       var configuration = _factory.Services.GetRequiredService<ZaloConfiguration>();
       using var scope = _factory.Services.CreateScope();
-      var token = await scope.ServiceProvider.GetRequiredService<IZaloService>().GetAccessToken(code, configuration.AppId, configuration.SecretKey);
+      var token = await scope.ServiceProvider.GetRequiredService<IZaloService>().GetAccessToken(code, configuration.AppId, configuration.SecretKey, ZaloHelper.GenerateCodeVerifier());
       return token.AccessToken;
+    }
+
+    // Starts a login as a browser does, which keeps its cookie; gives the redirect's query and the cookie.
+    private async Task<NameValueCollection> Login(string prefix = "/v1")
+    {
+      var response = await _client.GetAsync(prefix + "/authentication/zalo/login?callbackUrl=http://127.0.0.1/cb");
+      Assert.Equal(HttpStatusCode.Found, response.StatusCode);
+      var query = HttpUtility.ParseQueryString(response.Headers.Location.Query);
+      query["cookie"] = string.Join(";", response.Headers.GetValues("Set-Cookie"));
+      return query;
     }
 
     [Fact]
@@ -63,16 +75,20 @@ namespace GALREVAN.Authentication.Zalo.Tests
     }
 
     [Fact]
-    public async Task Login_RedirectsToZaloPermissionPageWithChallenge()
+    public async Task Login_RedirectsToZaloPermissionPageWithChallengeAndStateOfEachLogin()
     {
       var configuration = _factory.Services.GetRequiredService<ZaloConfiguration>();
-      var expected = $"{configuration.OAuthUrl}/v4/permission?app_id={configuration.AppId}&redirect_uri=http://127.0.0.1/cb&code_challenge={ZaloHelper.GenerateCodeChallenge("CALRANO")}&state=CALRANO";
-      foreach (var prefix in new[] { "/v1", "/api/v1" })
-      {
-        var response = await _client.GetAsync(prefix + "/authentication/zalo/login?callbackUrl=http://127.0.0.1/cb");
-        Assert.Equal(HttpStatusCode.Found, response.StatusCode);
-        Assert.Equal(expected, response.Headers.Location.ToString());
-      }
+      var first = await Login();
+      var second = await Login("/api/v1");
+      Assert.Equal(configuration.AppId, second["app_id"]);
+      Assert.Equal("http://127.0.0.1/cb", second["redirect_uri"]);
+      Assert.NotEqual(first["code_challenge"], second["code_challenge"]);
+      Assert.NotEqual(first["state"], second["state"]);
+      // The browser's cookie keeps the state and the verifier whose challenge went to Zalo.
+      var login = first["cookie"].Split('=', ';', '.');
+      Assert.Equal("zalo_login", login[0]);
+      Assert.Equal(first["state"], login[1]);
+      Assert.Equal(first["code_challenge"], ZaloHelper.GenerateCodeChallenge(login[2]));
     }
 
     [Fact]
@@ -84,15 +100,20 @@ namespace GALREVAN.Authentication.Zalo.Tests
     }
 
     [Fact]
-    public async Task Code_CreatesUserOnceAndRefusesUnknownCode()
+    public async Task Code_CreatesUserOnceAndRefusesUnknownCodeOrOtherState()
     {
-      var first = await SignIn("code", new { code = "code-an", applicationCode = "security" });
+      var first = await SignIn("code", new { code = "code-an", state = (await Login())["state"], applicationCode = "security" });
       Assert.Equal("zalo_3368637342326461234", first.UserName);
       Assert.NotEmpty(first.Token);
-      Assert.Equal(first.UserId, (await SignIn("code", new { code = "code-an", applicationCode = "security" })).UserId);
+      Assert.Equal(first.UserId, (await SignIn("code", new { code = "code-an", state = (await Login())["state"], applicationCode = "security" })).UserId);
 
-      var response = await _client.PostAsJsonAsync(Path + "code", new { code = "wrong", applicationCode = "security" });
+      var response = await _client.PostAsJsonAsync(Path + "code", new { code = "wrong", state = (await Login())["state"], applicationCode = "security" });
       Assert.Equal(HttpStatusCode.Unauthorized, response.StatusCode);
+      // A code and state that were not given to this browser's login, as a forged callback carries.
+      await Login();
+      response = await _client.PostAsJsonAsync(Path + "code", new { code = "code-an", state = "forged", applicationCode = "security" });
+      Assert.Equal(HttpStatusCode.Unauthorized, response.StatusCode);
+      Assert.Contains("InvalidState", await response.Content.ReadAsStringAsync());
     }
 
     [Fact]
@@ -106,9 +127,20 @@ namespace GALREVAN.Authentication.Zalo.Tests
     }
 
     [Fact]
+    public async Task AccessToken_OfAnotherZaloApp_IsUnauthorized()
+    {
+      var form = new FormUrlEncodedContent(new Dictionary<string, string> { ["code"] = "code-an", ["app_id"] = "2345678901", ["grant_type"] = "authorization_code", ["code_verifier"] = ZaloHelper.GenerateCodeVerifier() });
+      var zalo = _factory.Zalo.CreateClient();
+      zalo.DefaultRequestHeaders.Add("secret_key", "other-app-secret");
+      var accessToken = (await (await zalo.PostAsync("/v4/access_token", form)).Content.ReadFromJsonAsync<Dictionary<string, object>>())["access_token"].ToString();
+      var response = await _client.PostAsJsonAsync(Path + "access_token", new { accessToken });
+      Assert.Equal(HttpStatusCode.Unauthorized, response.StatusCode);
+    }
+
+    [Fact]
     public async Task AccessToken_FindsUserByProviderKeyAndCarriesZaloClaim()
     {
-      var created = await SignIn("code", new { code = "code-an" });
+      var created = await SignIn("code", new { code = "code-an", state = (await Login())["state"] });
       var accessToken = await ZaloAccessToken("code-an");
       // The user made by /code has no phone number: without useLoginProvider the phone lookup would create a new user.
       var found = await SignIn("access_token?useLoginProvider=true&includeProviderClaim=true", new { accessToken, code = "code-an" });
