@@ -50,11 +50,12 @@ namespace GALREVAN.Authentication.Zalo.Tests
       return (await response.Content.ReadFromJsonAsync<ResponseObject<LoginResponseModel>>()).Data;
     }
 
-    private async Task<string> ZaloAccessToken(string code)
+    // A Zalo access token of the user's code, issued to the service's app unless another app is given.
+    private async Task<string> ZaloAccessToken(string code, string appId = null, string secretKey = null)
     {
       var configuration = _factory.Services.GetRequiredService<ZaloConfiguration>();
       using var scope = _factory.Services.CreateScope();
-      var token = await scope.ServiceProvider.GetRequiredService<IZaloService>().GetAccessToken(code, configuration.AppId, configuration.SecretKey, ZaloHelper.GenerateCodeVerifier());
+      var token = await scope.ServiceProvider.GetRequiredService<IZaloService>().GetAccessToken(code, appId ?? configuration.AppId, secretKey ?? configuration.SecretKey, ZaloHelper.GenerateCodeVerifier());
       return token.AccessToken;
     }
 
@@ -129,10 +130,7 @@ namespace GALREVAN.Authentication.Zalo.Tests
     [Fact]
     public async Task AccessToken_OfAnotherZaloApp_IsUnauthorized()
     {
-      var form = new FormUrlEncodedContent(new Dictionary<string, string> { ["code"] = "code-an", ["app_id"] = "2345678901", ["grant_type"] = "authorization_code", ["code_verifier"] = ZaloHelper.GenerateCodeVerifier() });
-      var zalo = _factory.Zalo.CreateClient();
-      zalo.DefaultRequestHeaders.Add("secret_key", "other-app-secret");
-      var accessToken = (await (await zalo.PostAsync("/v4/access_token", form)).Content.ReadFromJsonAsync<Dictionary<string, object>>())["access_token"].ToString();
+      var accessToken = await ZaloAccessToken("code-an", "2345678901", "other-app-secret");
       var response = await _client.PostAsJsonAsync(Path + "access_token", new { accessToken });
       Assert.Equal(HttpStatusCode.Unauthorized, response.StatusCode);
     }
