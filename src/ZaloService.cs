@@ -55,7 +55,7 @@ namespace GALREVAN.Authentication.Zalo
 
       if (!response.IsSuccessStatusCode)
       {
-        throw new CoreExceptionModel("Unauthorized: authority server is unavailable", GALREVAN.Framework.Models.Code.Unauthorized, null);
+        throw new CoreExceptionModel("Unauthorized: authority server is unavailable", Code.Unauthorized, null);
       }
       var json = await response.Content.ReadAsStringAsync();
       var zaloUserInfo = JsonConvert.DeserializeObject<ZaloAccessTokenResponseModel>(json);
@@ -65,7 +65,7 @@ namespace GALREVAN.Authentication.Zalo
         return zaloUserInfo;
       }
 
-      throw new CoreExceptionModel("Unauthorized: authority server is unavailable", GALREVAN.Framework.Models.Code.Unauthorized, null);
+      throw new CoreExceptionModel("Unauthorized: authority server is unavailable", Code.Unauthorized, null);
     }
 
     public virtual async Task<ZaloUserProfileResponseModel> GetZaloUserInfo(string accessToken)
@@ -79,7 +79,7 @@ namespace GALREVAN.Authentication.Zalo
 
       if (!response.IsSuccessStatusCode)
       {
-        throw new CoreExceptionModel("Unauthorized: authority server is unavailable", GALREVAN.Framework.Models.Code.Unauthorized, null);
+        throw new CoreExceptionModel("Unauthorized: authority server is unavailable", Code.Unauthorized, null);
       }
 
       var json = await response.Content.ReadAsStringAsync();
@@ -90,7 +90,7 @@ namespace GALREVAN.Authentication.Zalo
         return zaloUserInfo; 
       }
 
-      throw new CoreExceptionModel("Unauthorized: authority server is unavailable", GALREVAN.Framework.Models.Code.Unauthorized, null);
+      throw new CoreExceptionModel("Unauthorized: authority server is unavailable", Code.Unauthorized, null);
     }
 
     public virtual async Task<ZaloPhoneNumberResponseModel> GetZaloPhoneNumber(string accessToken, string code, string zaloSecret)
@@ -105,7 +105,7 @@ namespace GALREVAN.Authentication.Zalo
 
       if (!response.IsSuccessStatusCode)
       {
-        throw new CoreExceptionModel("Unauthorized: authority server is unavailable", GALREVAN.Framework.Models.Code.Unauthorized, null);
+        throw new CoreExceptionModel("Unauthorized: authority server is unavailable", Code.Unauthorized, null);
       }
 
       var json = await response.Content.ReadAsStringAsync();
@@ -116,7 +116,7 @@ namespace GALREVAN.Authentication.Zalo
         return zaloUserInfo; 
       }
 
-      throw new CoreExceptionModel("Unauthorized: authority server is unavailable", GALREVAN.Framework.Models.Code.Unauthorized, null);
+      throw new CoreExceptionModel("Unauthorized: authority server is unavailable", Code.Unauthorized, null);
     }
 
     public virtual async Task<Response> BuildResponse(IdmUser user, string zaloToken, bool includeZaloClaim)
