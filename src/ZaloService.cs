@@ -58,11 +58,11 @@ namespace GALREVAN.Authentication.Zalo
         throw new CoreExceptionModel("Unauthorized: authority server is unavailable", Code.Unauthorized, null);
       }
       var json = await response.Content.ReadAsStringAsync();
-      var zaloUserInfo = JsonConvert.DeserializeObject<ZaloAccessTokenResponseModel>(json);
+      var accessTokenResponse = JsonConvert.DeserializeObject<ZaloAccessTokenResponseModel>(json);
 
-      if (zaloUserInfo != null && zaloUserInfo.AccessToken != null)
+      if (accessTokenResponse != null && accessTokenResponse.AccessToken != null)
       {
-        return zaloUserInfo;
+        return accessTokenResponse;
       }
 
       throw new CoreExceptionModel("Unauthorized: authority server is unavailable", Code.Unauthorized, null);
@@ -109,11 +109,11 @@ namespace GALREVAN.Authentication.Zalo
       }
 
       var json = await response.Content.ReadAsStringAsync();
-      var zaloUserInfo = JsonConvert.DeserializeObject<ZaloPhoneNumberResponseModel>(json);
+      var phoneNumberResponse = JsonConvert.DeserializeObject<ZaloPhoneNumberResponseModel>(json);
 
-      if (zaloUserInfo != null && zaloUserInfo.Data != null)
+      if (phoneNumberResponse != null && phoneNumberResponse.Data != null)
       {
-        return zaloUserInfo; 
+        return phoneNumberResponse; 
       }
 
       throw new CoreExceptionModel("Unauthorized: authority server is unavailable", Code.Unauthorized, null);
