@@ -47,8 +47,7 @@ namespace GALREVAN.Authentication.Zalo
         new KeyValuePair<string, string>("grant_type", "authorization_code"),
         new KeyValuePair<string, string>("code_verifier", codeVerifier)
       };
-      var content = new FormUrlEncodedContent(parameters);
-      request.Content = content;
+      request.Content = new FormUrlEncodedContent(parameters);
 
       var client = _clientFactory.CreateClient();
       var response = await client.SendAsync(request);
@@ -131,8 +130,7 @@ namespace GALREVAN.Authentication.Zalo
       {
         return ResponseUtils.CreateResponseError(Code.Forbidden, "NoRight");
       }
-      var response = new ResponseObject<LoginResponseModel>(tokenModel);
-      return response;
+      return new ResponseObject<LoginResponseModel>(tokenModel);
     }
 
     public virtual List<string> GeneratePhoneVariations(string phoneNumber)
