@@ -71,7 +71,7 @@ namespace GALREVAN.Authentication.Zalo
 
           applicationId = application.Id;
         }
-        // Get user info userInfo
+        // Get the user's Zalo profile
         var userInfo = await _zaloService.GetZaloUserInfo(model.AccessToken);
         if (userInfo != null && !string.IsNullOrEmpty(model.Code))
         {
@@ -80,7 +80,7 @@ namespace GALREVAN.Authentication.Zalo
         }
 
         var user = await _zaloService.CreateOrUpdateUserLogin(applicationId, userInfo, useLoginProvider);
-        // Create reponse token
+        // Create the response token
         return await _zaloService.BuildResponse(user, model.AccessToken, includeProviderClaim);
       });
     }
@@ -113,7 +113,7 @@ namespace GALREVAN.Authentication.Zalo
         var accessTokenResponse = await _zaloService.GetAccessToken(model.Code, _zaloConfiguration.AppId, _zaloConfiguration.SecretKey, login[1]);
         var userInfo = await _zaloService.GetZaloUserInfo(accessTokenResponse.AccessToken);
         var user = await _zaloService.CreateOrUpdateUserLogin(applicationId, userInfo, useLoginProvider);
-        // Create reponse token
+        // Create the response token
         return await _zaloService.BuildResponse(user, accessTokenResponse.AccessToken, includeProviderClaim);
       });
     }
