@@ -7,12 +7,14 @@ namespace GALREVAN.Authentication.Zalo
 {
   public static class ZaloHelper
   {
+    private const string CodeVerifierCharacters = "abcdefghijklmnopqrstuvwxyzABCDEFGHIJKLMNOPQRSTUVWXYZ0123456789";
+
     public static string GenerateCodeVerifier()
     {
       char[] chars = new char[43];
       for (int i = 0; i < chars.Length; i++)
       {
-        chars[i] = "abcdefghijklmnopqrstuvwxyzABCDEFGHIJKLMNOPQRSTUVWXYZ0123456789"[RandomNumberGenerator.GetInt32("abcdefghijklmnopqrstuvwxyzABCDEFGHIJKLMNOPQRSTUVWXYZ0123456789".Length)];
+        chars[i] = CodeVerifierCharacters[RandomNumberGenerator.GetInt32(CodeVerifierCharacters.Length)];
       }
       return new string(chars);
     }
