@@ -29,7 +29,7 @@ namespace GALREVAN.Authentication.Zalo
         
         // Convert standard Base64 to Base64 URL-safe by replacing characters
         base64String = base64String.Replace("+", "-");
-        base64String = Regex.Replace(base64String, "/", "_");
+        base64String = base64String.Replace("/", "_");
         base64String = Regex.Replace(base64String, "=+$", "");
         
         return base64String;
