@@ -143,10 +143,6 @@ namespace GALREVAN.Authentication.Zalo
       if (phoneNumber.StartsWith("84"))
       {
         phoneNumberFormats.Add("+" + phoneNumber);
-      }
-
-      if (phoneNumber.StartsWith("84"))
-      {
         phoneNumberFormats.Add("0" + phoneNumber.Substring(2));
       }
 
