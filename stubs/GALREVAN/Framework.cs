@@ -93,7 +93,7 @@ namespace GALREVAN.Framework.ApiUtils.Utils
   {
     public Guid? GetApplicationId(HttpRequest request)
     {
-      return Guid.TryParse(request.Headers[HeaderConstants.ApplicationId], out var applicationId) ? applicationId : (Guid?)null;
+      return Guid.TryParse(request.Headers[HeaderConstants.ApplicationId], out var applicationId) ? applicationId : null;
     }
   }
 }
